@@ -818,172 +818,177 @@ public class MainForm : Form
                 }
             }
 
-            var wpfUiImage = new System.Windows.Controls.Image
-            {
-                Width = 887,
-                Height = 500,
-                Stretch = System.Windows.Media.Stretch.Fill,
-                Visibility = System.Windows.Visibility.Hidden
-            };
-
-            var host = new System.Windows.Forms.Integration.ElementHost
-            {
-                Location = new Point(0, 0),
-                Size = new Size(887, 500),
-                BackColor = Color.Black
-            };
-
-            var grid = new System.Windows.Controls.Grid
-            {
-                Width = 887,
-                Height = 500,
-                Background = System.Windows.Media.Brushes.Black
-            };
-
-            var mediaPlayer = new System.Windows.Controls.MediaElement
-            {
-                Width = 887,
-                Height = 500,
-                LoadedBehavior = System.Windows.Controls.MediaState.Manual,
-                UnloadedBehavior = System.Windows.Controls.MediaState.Manual,
-                Stretch = System.Windows.Media.Stretch.Fill,
-                Source = new Uri(tempVideoPath, UriKind.Absolute)
-            };
-
-            // Outer V/Chevron magenta border path (WPF Polyline natively supports sharp outer miter corners)
-            var veeBorder = new System.Windows.Shapes.Polyline
-            {
-                Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(241, 42, 161)),
-                StrokeThickness = 14,
-                StrokeLineJoin = System.Windows.Media.PenLineJoin.Miter,
-                Visibility = System.Windows.Visibility.Collapsed
-            };
-
-            grid.Children.Add(wpfUiImage);
-            grid.Children.Add(mediaPlayer);
-            grid.Children.Add(veeBorder);
-            host.Child = grid;
-            this.Controls.Add(host);
-            host.BringToFront();
-
-            bool isWiping = false;
-            bool isFinished = false;
-            var wipeTimer = new System.Windows.Forms.Timer { Interval = 15 };
-            double wipeProgress = 0.0;
-
-            Action finishIntro = () =>
-            {
-                if (isFinished) return;
-                isFinished = true;
-                wipeTimer.Stop();
-                wipeTimer.Dispose();
-
-                this.Controls.Remove(host);
-                this.Refresh();
-
-                try { mediaPlayer.Stop(); } catch { }
-                try { mediaPlayer.Close(); } catch { }
-                host.Dispose();
-            };
-
-            Action startVeeWipe = () =>
-            {
-                if (isWiping || isFinished) return;
-                isWiping = true;
-
-                // Ensure native windows are created to prevent blank empty white spaces in DrawToBitmap
-                EnsureHandlesCreated(pbArt);
-                EnsureHandlesCreated(pnlUI);
-
-                // 1. Snapshot launcher frame (887x500 complete menu UI)
-                using (var bmp = new Bitmap(887, 500))
-                {
-                    pbArt.DrawToBitmap(bmp, new Rectangle(0, 0, 500, 500));
-                    pnlUI.DrawToBitmap(bmp, new Rectangle(500, 0, 387, 500));
-
-                    using (var memStream = new MemoryStream())
-                    {
-                        bmp.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
-                        memStream.Position = 0;
-                        var bitImg = new System.Windows.Media.Imaging.BitmapImage();
-                        bitImg.BeginInit();
-                        bitImg.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-                        bitImg.StreamSource = memStream;
-                        bitImg.EndInit();
-                        bitImg.Freeze();
-                        wpfUiImage.Source = bitImg;
-                    }
-                }
-
-                wpfUiImage.Visibility = System.Windows.Visibility.Visible;
-                veeBorder.Visibility = System.Windows.Visibility.Visible;
-                wipeTimer.Start();
-            };
-
-            wipeTimer.Tick += (s, e) =>
-            {
-                wipeProgress += 0.032;
-                if (wipeProgress >= 1.0)
-                {
-                    finishIntro();
-                    return;
-                }
-
-                double apexX = wipeProgress * 1227.0;
-                double baseX = apexX - 340.0;
-
-                // 1. Create clipping polygon: full inverted rectangle with sharp V-shape pointing right
-                var pathFig = new System.Windows.Media.PathFigure { StartPoint = new System.Windows.Point(baseX, 0), IsClosed = true };
-                pathFig.Segments.Add(new System.Windows.Media.LineSegment(new System.Windows.Point(887, 0), false));
-                pathFig.Segments.Add(new System.Windows.Media.LineSegment(new System.Windows.Point(887, 500), false));
-                pathFig.Segments.Add(new System.Windows.Media.LineSegment(new System.Windows.Point(baseX, 500), false));
-                pathFig.Segments.Add(new System.Windows.Media.LineSegment(new System.Windows.Point(apexX, 250), false));
-
-                var pathGeo = new System.Windows.Media.PathGeometry();
-                pathGeo.Figures.Add(pathFig);
-                mediaPlayer.Clip = pathGeo;
-
-                // 2. Draw native sharp protruding V/Chevron outer border
-                veeBorder.Points = new System.Windows.Media.PointCollection
-                {
-                    new System.Windows.Point(baseX, -10),   // Top outer wing sharp miter corner
-                    new System.Windows.Point(apexX, 250),   // Outer protruding apex sharp miter corner
-                    new System.Windows.Point(baseX, 510)    // Bottom outer wing sharp miter corner
-                };
-            };
-
-            var checkPositionTimer = new System.Windows.Forms.Timer { Interval = 50 };
-            checkPositionTimer.Tick += (s, e) =>
-            {
-                if (isWiping || isFinished)
-                {
-                    checkPositionTimer.Stop();
-                    checkPositionTimer.Dispose();
-                    return;
-                }
-                if (mediaPlayer.NaturalDuration.HasTimeSpan)
-                {
-                    double remainingMs = (mediaPlayer.NaturalDuration.TimeSpan - mediaPlayer.Position).TotalMilliseconds;
-                    if (remainingMs <= 550)
-                    {
-                        checkPositionTimer.Stop();
-                        checkPositionTimer.Dispose();
-                        startVeeWipe();
-                    }
-                }
-            };
-            checkPositionTimer.Start();
-
-            mediaPlayer.MediaEnded += (s, e) => this.BeginInvoke(new Action(startVeeWipe));
-            mediaPlayer.MediaFailed += (s, e) => this.BeginInvoke(new Action(finishIntro));
-            mediaPlayer.MouseDown += (s, e) => this.BeginInvoke(new Action(finishIntro));
-
-            mediaPlayer.Play();
+            PlayIntroVideo(tempVideoPath);
         }
         catch
         {
             RefreshViewState();
         }
+    }
+
+    private void PlayIntroVideo(string tempVideoPath)
+    {
+        var wpfUiImage = new System.Windows.Controls.Image
+        {
+            Width = 887,
+            Height = 500,
+            Stretch = System.Windows.Media.Stretch.Fill,
+            Visibility = System.Windows.Visibility.Hidden
+        };
+
+        var host = new System.Windows.Forms.Integration.ElementHost
+        {
+            Location = new Point(0, 0),
+            Size = new Size(887, 500),
+            BackColor = Color.Black
+        };
+
+        var grid = new System.Windows.Controls.Grid
+        {
+            Width = 887,
+            Height = 500,
+            Background = System.Windows.Media.Brushes.Black
+        };
+
+        var mediaPlayer = new System.Windows.Controls.MediaElement
+        {
+            Width = 887,
+            Height = 500,
+            LoadedBehavior = System.Windows.Controls.MediaState.Manual,
+            UnloadedBehavior = System.Windows.Controls.MediaState.Manual,
+            Stretch = System.Windows.Media.Stretch.Fill,
+            Source = new Uri(tempVideoPath, UriKind.Absolute)
+        };
+
+        // Outer V/Chevron magenta border path (WPF Polyline natively supports sharp outer miter corners)
+        var veeBorder = new System.Windows.Shapes.Polyline
+        {
+            Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(241, 42, 161)),
+            StrokeThickness = 14,
+            StrokeLineJoin = System.Windows.Media.PenLineJoin.Miter,
+            Visibility = System.Windows.Visibility.Collapsed
+        };
+
+        grid.Children.Add(wpfUiImage);
+        grid.Children.Add(mediaPlayer);
+        grid.Children.Add(veeBorder);
+        host.Child = grid;
+        this.Controls.Add(host);
+        host.BringToFront();
+
+        bool isWiping = false;
+        bool isFinished = false;
+        var wipeTimer = new System.Windows.Forms.Timer { Interval = 15 };
+        double wipeProgress = 0.0;
+
+        Action finishIntro = () =>
+        {
+            if (isFinished) return;
+            isFinished = true;
+            wipeTimer.Stop();
+            wipeTimer.Dispose();
+
+            this.Controls.Remove(host);
+            this.Refresh();
+
+            try { mediaPlayer.Stop(); } catch { }
+            try { mediaPlayer.Close(); } catch { }
+            host.Dispose();
+        };
+
+        Action startVeeWipe = () =>
+        {
+            if (isWiping || isFinished) return;
+            isWiping = true;
+
+            // Ensure native windows are created to prevent blank empty white spaces in DrawToBitmap
+            EnsureHandlesCreated(pbArt);
+            EnsureHandlesCreated(pnlUI);
+
+            // 1. Snapshot launcher frame (887x500 complete menu UI)
+            using (var bmp = new Bitmap(887, 500))
+            {
+                pbArt.DrawToBitmap(bmp, new Rectangle(0, 0, 500, 500));
+                pnlUI.DrawToBitmap(bmp, new Rectangle(500, 0, 387, 500));
+
+                using (var memStream = new MemoryStream())
+                {
+                    bmp.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
+                    memStream.Position = 0;
+                    var bitImg = new System.Windows.Media.Imaging.BitmapImage();
+                    bitImg.BeginInit();
+                    bitImg.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                    bitImg.StreamSource = memStream;
+                    bitImg.EndInit();
+                    bitImg.Freeze();
+                    wpfUiImage.Source = bitImg;
+                }
+            }
+
+            wpfUiImage.Visibility = System.Windows.Visibility.Visible;
+            veeBorder.Visibility = System.Windows.Visibility.Visible;
+            wipeTimer.Start();
+        };
+
+        wipeTimer.Tick += (s, e) =>
+        {
+            wipeProgress += 0.032;
+            if (wipeProgress >= 1.0)
+            {
+                finishIntro();
+                return;
+            }
+
+            double apexX = wipeProgress * 1227.0;
+            double baseX = apexX - 340.0;
+
+            // 1. Create clipping polygon: full inverted rectangle with sharp V-shape pointing right
+            var pathFig = new System.Windows.Media.PathFigure { StartPoint = new System.Windows.Point(baseX, 0), IsClosed = true };
+            pathFig.Segments.Add(new System.Windows.Media.LineSegment(new System.Windows.Point(887, 0), false));
+            pathFig.Segments.Add(new System.Windows.Media.LineSegment(new System.Windows.Point(887, 500), false));
+            pathFig.Segments.Add(new System.Windows.Media.LineSegment(new System.Windows.Point(baseX, 500), false));
+            pathFig.Segments.Add(new System.Windows.Media.LineSegment(new System.Windows.Point(apexX, 250), false));
+
+            var pathGeo = new System.Windows.Media.PathGeometry();
+            pathGeo.Figures.Add(pathFig);
+            mediaPlayer.Clip = pathGeo;
+
+            // 2. Draw native sharp protruding V/Chevron outer border
+            veeBorder.Points = new System.Windows.Media.PointCollection
+            {
+                new System.Windows.Point(baseX, -10),   // Top outer wing sharp miter corner
+                new System.Windows.Point(apexX, 250),   // Outer protruding apex sharp miter corner
+                new System.Windows.Point(baseX, 510)    // Bottom outer wing sharp miter corner
+            };
+        };
+
+        var checkPositionTimer = new System.Windows.Forms.Timer { Interval = 50 };
+        checkPositionTimer.Tick += (s, e) =>
+        {
+            if (isWiping || isFinished)
+            {
+                checkPositionTimer.Stop();
+                checkPositionTimer.Dispose();
+                return;
+            }
+            if (mediaPlayer.NaturalDuration.HasTimeSpan)
+            {
+                double remainingMs = (mediaPlayer.NaturalDuration.TimeSpan - mediaPlayer.Position).TotalMilliseconds;
+                if (remainingMs <= 550)
+                {
+                    checkPositionTimer.Stop();
+                    checkPositionTimer.Dispose();
+                    startVeeWipe();
+                }
+            }
+        };
+        checkPositionTimer.Start();
+
+        mediaPlayer.MediaEnded += (s, e) => this.BeginInvoke(new Action(startVeeWipe));
+        mediaPlayer.MediaFailed += (s, e) => this.BeginInvoke(new Action(finishIntro));
+        mediaPlayer.MouseDown += (s, e) => this.BeginInvoke(new Action(finishIntro));
+
+        mediaPlayer.Play();
     }
 
     // --- Helper UI Factory Methods ---
