@@ -16,10 +16,6 @@ internal static class ApplicationConfiguration
 
 internal enum HighDpiMode
 {
-    DpiUnaware,
-    SystemAware,
-    PerMonitor,
-    PerMonitorV2,
     DpiUnawareGdiScaled
 }
 

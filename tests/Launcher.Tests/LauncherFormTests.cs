@@ -58,6 +58,16 @@ public class LauncherFormTests : IDisposable
     }
 
     [Fact]
+    public void ReinstallShowsTheInstallerPanel()
+    {
+        InstallGame();
+        var form = OpenForm();
+        Field<Button>(form, "btnShowInstall").PerformClick();
+        Assert.True(Field<Panel>(form, "pnlInstaller").Visible);
+        Assert.False(Field<Panel>(form, "pnlLauncher").Visible);
+    }
+
+    [Fact]
     public void SkipIntroRenamesThePatchBothWays()
     {
         InstallGame();
