@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Reflection;
 using System.Text.Json.Nodes;
 using Launcher;
 using Xunit;
@@ -55,6 +54,12 @@ public class InstallTests : IDisposable
     private Process RunLauncher(string exe, string args)
     {
         return Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {args}") { UseShellExecute = false })!;
+    }
+
+    private string ReadEmulatorLog()
+    {
+        for (int i = 0; i < 100 && !File.Exists(EmulatorLog); i++) Thread.Sleep(100);
+        return File.ReadAllText(EmulatorLog).Trim();
     }
 
     [Fact]
@@ -130,11 +135,10 @@ public class InstallTests : IDisposable
         Install();
         using var form = new MainForm(TargetDir);
         form.Show();
-        ((Button)typeof(MainForm).GetField("btnPlay", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!).PerformClick();
+        LauncherFormTests.Field<Button>(form, "btnPlay").PerformClick();
 
         Assert.True(form.IsDisposed);
-        for (int i = 0; i < 100 && !File.Exists(EmulatorLog); i++) Thread.Sleep(100);
-        Assert.Equal("-g CUSA14836", File.ReadAllText(EmulatorLog).Trim());
+        Assert.Equal("-g CUSA14836", ReadEmulatorLog());
     }
 
     [Fact]
@@ -152,7 +156,6 @@ public class InstallTests : IDisposable
         var direct = RunLauncher(exe, "");
         Assert.True(direct.WaitForExit(30000));
         Assert.Equal(0, direct.ExitCode);
-        for (int i = 0; i < 100 && !File.Exists(EmulatorLog); i++) Thread.Sleep(100);
-        Assert.Equal("-g CUSA14836", File.ReadAllText(EmulatorLog).Trim());
+        Assert.Equal("-g CUSA14836", ReadEmulatorLog());
     }
 }

@@ -34,7 +34,7 @@ public class LauncherFormTests : IDisposable
         return form;
     }
 
-    private static T Field<T>(MainForm form, string name) =>
+    internal static T Field<T>(MainForm form, string name) =>
         (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
 
     private static void PressKey(MainForm form, Keys key)
