@@ -227,6 +227,11 @@ namespace Launcher
             {
                 throw new OperationCanceledException();
             }
+
+            if (proc.ExitCode != 0)
+            {
+                throw new Exception($"{Path.GetFileName(fileName)} failed with exit code {proc.ExitCode}.");
+            }
         }
 
         private static void InjectConfigPaths(string enginePath, string dataPath)

@@ -44,9 +44,11 @@ internal static class NetFrameworkCompat
     {
         public void ExtractToDirectory(string destinationDirectoryName, bool overwriteFiles)
         {
+            string root = Path.GetFullPath(destinationDirectoryName).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (var entry in archive.Entries)
             {
-                string path = Path.Combine(destinationDirectoryName, entry.FullName);
+                string path = Path.GetFullPath(Path.Combine(root, entry.FullName));
+                if (!path.StartsWith(root, StringComparison.Ordinal)) throw new IOException($"Zip entry {entry.FullName} would extract outside {destinationDirectoryName}.");
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 if (entry.Name.Length > 0) entry.ExtractToFile(path, overwriteFiles);
             }

@@ -82,14 +82,16 @@ public class InstallTests : IDisposable
     }
 
     [Fact]
-    public void PkgThatIsNoArchiveFailsTheInstall()
+    public void BadPkgsFailTheInstall()
     {
-        string badPkg = Path.Combine(root, "bad.pkg");
-        Directory.CreateDirectory(root);
-        File.WriteAllText(badPkg, "not a pkg");
-
-        var error = Assert.Throws<Exception>(() => InstallerWorker.DoFullInstall(SourceDir, TargetDir, badPkg, "", "", null!));
+        string noGamePkg = MakePkg("nogame.pkg", "README.txt");
+        var error = Assert.Throws<Exception>(() => InstallerWorker.DoFullInstall(SourceDir, TargetDir, noGamePkg, "", "", null!));
         Assert.StartsWith("Base game extraction failed", error.Message);
+
+        string basePkg = MakePkg("base.pkg", "CUSA14836/eboot.bin");
+        File.WriteAllText(MakePkg(Path.Combine("dlc", "dlc1.pkg")), "not a pkg");
+        error = Assert.Throws<Exception>(() => InstallerWorker.DoFullInstall(SourceDir, TargetDir, basePkg, "", Path.Combine(root, "dlc"), null!));
+        Assert.StartsWith("pkg_extractor.exe failed", error.Message);
     }
 
     [Fact]
