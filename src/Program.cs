@@ -22,9 +22,9 @@ namespace Launcher
             }
 
             // Installed environment detection (Desktop launches fall back to the per-user install pointer)
-            string projectDir = ResolveBaseDirectory();
+            string baseDir = ResolveBaseDirectory();
 
-            string settingsFile = Path.Combine(projectDir, "Engine", "User", "launcher_settings.json");
+            string settingsFile = Path.Combine(baseDir, "Engine", "User", "launcher_settings.json");
             bool skipLauncher = false;
 
             if (File.Exists(settingsFile))
@@ -43,13 +43,13 @@ namespace Launcher
 
             if (skipLauncher && !isShiftHeld && !args.Contains("-config"))
             {
-                if (MainForm.LaunchGame(projectDir))
+                if (MainForm.LaunchGame(baseDir))
                 {
                     return;
                 }
             }
 
-            Application.Run(new MainForm(projectDir));
+            Application.Run(new MainForm(baseDir));
         }
 
         public static string ResolveBaseDirectory()

@@ -492,8 +492,8 @@ public class MainForm : Form
             rowY += 36;
         }
 
-        var btnCancelKeys = CreatePrimaryButton("←  DONE", 18, 435, 220, 42);
-        btnCancelKeys.Click += (s, e) =>
+        var btnDoneKeys = CreatePrimaryButton("←  DONE", 18, 435, 220, 42);
+        btnDoneKeys.Click += (s, e) =>
         {
             activeRebindAction = null;
             SaveKeybindsToDisk();
@@ -510,7 +510,7 @@ public class MainForm : Form
         };
 
         pnlKeybinds.Controls.AddRange(new Control[] {
-            lblKeysHeading, lblKeysSub, cardKeybinds, btnCancelKeys, btnResetKeys
+            lblKeysHeading, lblKeysSub, cardKeybinds, btnDoneKeys, btnResetKeys
         });
 
 
@@ -611,7 +611,7 @@ public class MainForm : Form
             if (!File.Exists(configFile)) configFile = Path.Combine(inputConfigDir, "global.ini");
             if (!File.Exists(configFile)) return;
 
-            var seenNeutralTargets = new HashSet<string>();
+            var seenFaceButtons = new HashSet<string>();
             foreach (var raw in File.ReadAllLines(configFile))
             {
                 string line = raw.Trim();
@@ -624,10 +624,10 @@ public class MainForm : Form
                 string left = line.Substring(0, eq).Trim();
                 string right = line.Substring(eq + 1).Trim();
 
-                bool isNeutralTarget = left == "triangle" || left == "circle" || left == "cross" || left == "square";
-                if (isNeutralTarget)
+                bool isFaceButton = left == "triangle" || left == "circle" || left == "cross" || left == "square";
+                if (isFaceButton)
                 {
-                    if (seenNeutralTargets.Add(left))
+                    if (seenFaceButtons.Add(left))
                     {
                         keybinds[left + "_alt"] = right;
                     }
