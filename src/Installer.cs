@@ -3,8 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.Json.Nodes;
-using System.Windows.Forms;
-using System.Security.Principal;
 using System.Diagnostics;
 
 namespace Launcher
@@ -76,7 +74,7 @@ namespace Launcher
                 using var stream = assembly.GetManifestResourceStream(embeddedEngine);
                 if (stream != null)
                 {
-                    using var archive = new System.IO.Compression.ZipArchive(stream);
+                    using var archive = new ZipArchive(stream);
                     archive.ExtractToDirectory(enginePath, true);
                 }
             }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.IO.Compression;
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using System.Security.Principal;
@@ -226,8 +225,7 @@ public class MainForm : Form
             string currentPath = txtInstallDir.Text.Trim();
             while (!string.IsNullOrEmpty(currentPath) && !Directory.Exists(currentPath))
             {
-                string parent = Path.GetDirectoryName(currentPath) ?? "";
-                currentPath = parent;
+                currentPath = Path.GetDirectoryName(currentPath) ?? "";
             }
 
             using (var folderDialog = new FolderBrowserDialog())
@@ -1202,9 +1200,9 @@ public class MainForm : Form
 
     private bool IsUserAdmin()
     {
-        using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
-        var principal = new System.Security.Principal.WindowsPrincipal(identity);
-        return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+        using var identity = WindowsIdentity.GetCurrent();
+        var principal = new WindowsPrincipal(identity);
+        return principal.IsInRole(WindowsBuiltInRole.Administrator);
     }
 
     // Launch game from specified root folder
@@ -1244,8 +1242,7 @@ public class MainForm : Form
             try
             {
                 var node = JsonNode.Parse(File.ReadAllText(launcherSettingsPath));
-                bool setting = node?["SkipLauncher"]?.GetValue<bool>() ?? false;
-                chkSkipLauncher.Checked = setting;
+                chkSkipLauncher.Checked = node?["SkipLauncher"]?.GetValue<bool>() ?? false;
             }
             catch { }
         }
