@@ -135,7 +135,7 @@ namespace Launcher
             // 6. Update configuration paths
             InjectConfigPaths(enginePath, dataPath);
 
-            // 6.5 Grant Users folder modify permissions so normal users can run/write configs later
+            // Grant Users folder modify permissions so normal users can run/write configs later
             try
             {
                 RunProcess("icacls.exe", $"\"{targetDir}\" /grant Users:(OI)(CI)M /T /Q");

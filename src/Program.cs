@@ -14,7 +14,7 @@ namespace Launcher
             Application.SetHighDpiMode(HighDpiMode.DpiUnawareGdiScaled);
             ApplicationConfiguration.Initialize();
 
-            // === Elevated Worker Subprocess Routing ===
+            // Elevated install worker (the launcher relaunched through runas)
             if (args.Length > 0 && args[0] == "--elevated-install")
             {
                 InstallerWorker.ExecuteFromArgs(args);

@@ -165,7 +165,7 @@ public class MainForm : Form
             BackColor = Color.FromArgb(18, 18, 21)
         };
 
-        // Load background and logo from Assembly manifest resources
+        // Load background art from the embedded resources
         var assembly = System.Reflection.Assembly.GetExecutingAssembly();
         string? resourceName = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("bg.jpg"));
 
@@ -482,7 +482,7 @@ public class MainForm : Form
             }
             else
             {
-                // Single wide button for directional arrow keys (Width: 150)
+                // Single wide button for actions without an alt slot (Width: 150)
                 var btnSingle = CreateRebindButton(capturedId, 170, rowY, 150);
                 cardKeybinds.Controls.Add(btnSingle);
             }
@@ -797,7 +797,7 @@ public class MainForm : Form
         }
     }
 
-    // AAA Video Cutscene Intro Player with Magenta Chevron Wipe (V-Shape Wipe)
+    // Intro video, ending in a magenta chevron (V-shape) wipe to the launcher
     private void PlaySplashIntro()
     {
         var assembly = System.Reflection.Assembly.GetExecutingAssembly();
